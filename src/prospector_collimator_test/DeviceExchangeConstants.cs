@@ -97,6 +97,27 @@ namespace prospector_collimator_test
         public TShutterWorkState WorkState;
         public bool QuvetePresent;
     }
+    public struct TSyvatoDeviceState
+    {
+        public bool ShutdownInProgress;
+        public bool SampleReady;
+        public bool FilterReady;
+        public bool TubePowered;
+        public bool TubeReady;
+        public bool ObjectDetected;
+        public bool TriggerDepressed;
+        public bool CapPutOn;
+        public bool TemperatureOk;
+        public bool Collimatorready;
+        public bool PoweredByBackupBattery;
+        public bool ShutterReady;
+    }
+
+    public enum TSyvatoStatus : byte
+    {
+        Ok = 0
+    }
+
     public enum TShutterWorkState : int
     {
         Ok = 0,

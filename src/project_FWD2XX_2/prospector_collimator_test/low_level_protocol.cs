@@ -130,7 +130,7 @@ namespace prospector_collimator_test
         {
             int err;
 
-            err = this.execute_command((byte)TProtocolComands.CMD_CONNECT, 0, null, null);
+            err = this.execute_command((byte)TProtocolComandsProspector3.cmdSyvatoConnect, 0, null, null);
 
             if (err != 0) return false;
 
@@ -370,7 +370,7 @@ namespace prospector_collimator_test
 
             data[0] = collimator;
 
-            int err = execute_command((byte)TProtocolComands.CMD_SET_COLLIMATOR, 0, data);
+            int err = execute_command((byte)TProtocolComandsProspector3.cmdSyvatoSetCollimator, 0, data);
 
 
             if (err != 0) return false;
@@ -385,7 +385,7 @@ namespace prospector_collimator_test
 
             data[0] = (byte)(filter + 0x81);
 
-            int err = execute_command((byte)TProtocolComands.CMD_SET_FILTER, 0, data, rx_data);
+            int err = execute_command((byte)TProtocolComandsProspector3.cmdSyvatoChangerPosition, 0, data, rx_data);
 
             if (err != 0) return false;
             if (rx_data[0] != (byte)(filter + 0x81)) return false;
@@ -399,7 +399,7 @@ namespace prospector_collimator_test
             bool Result = true;
             byte[] rx_data = new byte[20];
 
-            if (execute_command((byte)TProtocolComandsProspector3.GET_DEVICE_STATE, 0, null, ref rx_data) != 0) Result = false;
+            if (execute_command((byte)TProtocolComandsProspector3.cmdSyvatoGetDeviceState, 0, null, ref rx_data) != 0) Result = false;
 
             if ((rx_data[0] & 0x01) == 0x01) state.ShutdownInProgress = true; else state.ShutdownInProgress = false;
             if ((rx_data[0] & 0x02) == 0x02) state.SampleReady = true; else state.SampleReady = false;
@@ -448,7 +448,7 @@ namespace prospector_collimator_test
             byte[] tx = new byte[1] { 9 };
             byte[] rx = new byte[128];
 
-            int err = this.execute_command((byte)TProtocolComandsProspector3.GET_SHUTTER, 0, tx, ref rx);
+            int err = this.execute_command((byte)TProtocolComandsProspector3.cmdSyvatoJLShutterGetCommand, 0, tx, ref rx);
 
             if (err != 0) return false;
 
@@ -460,7 +460,7 @@ namespace prospector_collimator_test
 
         public void DeviceShutDown()
         {
-            int err = this.execute_command((byte)TProtocolComandsProspector3.SET_SHUTDOWN, 0, null, null);            
+            int err = this.execute_command((byte)TProtocolComandsProspector3.cmdSyvatoTurnOFF, 0, null, null);            
         }
 
         public bool GetShutterTemperatures(ref TTemperatures temperatures)
@@ -468,7 +468,7 @@ namespace prospector_collimator_test
             byte[] tx = new byte[1] { 16 };
             byte[] rx = new byte[10];
 
-            int err = this.execute_command((byte)TProtocolComandsProspector3.GET_SHUTTER, 0, tx, ref rx);
+            int err = this.execute_command((byte)TProtocolComandsProspector3.cmdSyvatoJLShutterGetCommand, 0, tx, ref rx);
 
             if (err != 0) return false;
 
@@ -484,7 +484,7 @@ namespace prospector_collimator_test
             byte[] tx = new byte[1] { 10 };
             byte[] rx = new byte[4];
 
-            int err = this.execute_command((byte)TProtocolComandsProspector3.GET_SHUTTER, 0, tx, ref rx);
+            int err = this.execute_command((byte)TProtocolComandsProspector3.cmdSyvatoJLShutterGetCommand, 0, tx, ref rx);
 
             if (err != 0) return false;
                               
@@ -504,7 +504,7 @@ namespace prospector_collimator_test
             byte[] rx = new byte[4];
 
 
-            int err = this.execute_command((byte)TProtocolComandsProspector3.GET_SHUTTER, 0, tx, ref rx);
+            int err = this.execute_command((byte)TProtocolComandsProspector3.cmdSyvatoJLShutterGetCommand, 0, tx, ref rx);
 
             if (err != 0) return false;
 
@@ -519,7 +519,7 @@ namespace prospector_collimator_test
             byte[] rx = new byte[4];
 
 
-            int err = this.execute_command((byte)TProtocolComandsProspector3.GET_SHUTTER, 0, tx, ref rx);
+            int err = this.execute_command((byte)TProtocolComandsProspector3.cmdSyvatoJLShutterGetCommand, 0, tx, ref rx);
 
             if (err != 0) return false;
 
@@ -535,7 +535,7 @@ namespace prospector_collimator_test
             byte[] rx = new byte[4];
 
 
-            int err = this.execute_command((byte)TProtocolComandsProspector3.GET_SHUTTER, 0, tx, ref rx);
+            int err = this.execute_command((byte)TProtocolComandsProspector3.cmdSyvatoJLShutterGetCommand, 0, tx, ref rx);
 
             if (err != 0) return false;
 
@@ -551,7 +551,7 @@ namespace prospector_collimator_test
             byte[] rx = new byte[8];
 
 
-            int err = this.execute_command((byte)TProtocolComandsProspector3.GET_SHUTTER, 0, tx, ref rx);
+            int err = this.execute_command((byte)TProtocolComandsProspector3.cmdSyvatoJLShutterGetCommand, 0, tx, ref rx);
 
             if (err != 0) return false;
 
@@ -568,7 +568,7 @@ namespace prospector_collimator_test
             data[0] = 1;
             data[1] = mode;
 
-            int err = this.execute_command((byte)TProtocolComandsProspector3.SET_SHUTTER, 0, data, null);
+            int err = this.execute_command((byte)TProtocolComandsProspector3.cmdSyvatoJLShutterSetCommand, 0, data, null);
 
             if (err != 0) return false;
             
@@ -583,7 +583,7 @@ namespace prospector_collimator_test
             data[0] = 0;
             data[1] = pos;
 
-            int err = this.execute_command((byte)TProtocolComandsProspector3.SET_SHUTTER, 0, data, null);
+            int err = this.execute_command((byte)TProtocolComandsProspector3.cmdSyvatoJLShutterSetCommand, 0, data, null);
 
 
             if (err != 0) return false;
@@ -602,7 +602,7 @@ namespace prospector_collimator_test
 
             Buffer.BlockCopy(d, 0, data, 1, 4);
 
-            int err = this.execute_command((byte)TProtocolComandsProspector3.SET_SHUTTER, 0, data, null);
+            int err = this.execute_command((byte)TProtocolComandsProspector3.cmdSyvatoJLShutterSetCommand, 0, data, null);
 
             if (err != 0) return false;
 
@@ -620,7 +620,7 @@ namespace prospector_collimator_test
 
             Buffer.BlockCopy(d, 0, data, 1, 4);
 
-            int err = this.execute_command((byte)TProtocolComandsProspector3.SET_SHUTTER, 0, data, null);
+            int err = this.execute_command((byte)TProtocolComandsProspector3.cmdSyvatoJLShutterSetCommand, 0, data, null);
 
 
             if (err != 0) return false;
@@ -639,7 +639,7 @@ namespace prospector_collimator_test
 
             Buffer.BlockCopy(d, 0, data, 1, 4);
 
-            int err = this.execute_command((byte)TProtocolComandsProspector3.SET_SHUTTER, 0, data, null);
+            int err = this.execute_command((byte)TProtocolComandsProspector3.cmdSyvatoJLShutterSetCommand, 0, data, null);
 
 
             if (err != 0) return false;
@@ -658,7 +658,7 @@ namespace prospector_collimator_test
 
             Buffer.BlockCopy(tmp, 0, d, 1, 4);
 
-            int err = this.execute_command((byte)TProtocolComandsProspector3.SET_SHUTTER, 0, d, null);
+            int err = this.execute_command((byte)TProtocolComandsProspector3.cmdSyvatoJLShutterSetCommand, 0, d, null);
 
 
             if (err != 0) return false;
@@ -678,7 +678,7 @@ namespace prospector_collimator_test
             Buffer.BlockCopy(s, 0, data, 1, s.Length);
 
 
-            int err = this.execute_command((byte)TProtocolComandsProspector3.SET_SHUTTER, 0, data, null);
+            int err = this.execute_command((byte)TProtocolComandsProspector3.cmdSyvatoJLShutterSetCommand, 0, data, null);
 
             if (err != 0) return false;
 
