@@ -169,6 +169,32 @@ namespace prospector_collimator_test
             }
         }
 
+        public event EventHandler<OnGetShutterUint32Args> GetShutterPwm1;
+        protected void OnGetShutterPwm1(object sender, uint msg)
+        {
+            OnGetShutterUint32Args e = new OnGetShutterUint32Args();
+
+            EventHandler<OnGetShutterUint32Args> handler = GetShutterPwm1;
+            if (handler != null)
+            {
+                e.msg = msg;
+                handler(sender, e);
+            }
+        }
+
+        public event EventHandler<OnGetShutterUint32Args> GetShutterPwm2;
+        protected void OnGetShutterPwm2(object sender, uint msg)
+        {
+            OnGetShutterUint32Args e = new OnGetShutterUint32Args();
+
+            EventHandler<OnGetShutterUint32Args> handler = GetShutterPwm2;
+            if (handler != null)
+            {
+                e.msg = msg;
+                handler(sender, e);
+            }
+        }
+
         public event EventHandler<OnGetShutterStringArgs> GetShutterSn;
         protected void OnGetShutterSn(object sender, string msg)
         {
@@ -219,6 +245,7 @@ namespace prospector_collimator_test
                         device_connected = protocol.IsConnected;
                         OnDeviceConnectionChange(this, true);
                     }
+                    else lock (thread_commans) if (thread_commans.Any(c => c.commands == ThreadCommands.dtsAbort)) break; // без устройства dtsAbort тоже останавливает поток.
 
                     continue; // сразу обрабатывем, потому не спим.
                 }
@@ -271,6 +298,18 @@ namespace prospector_collimator_test
                                 if (protocol.GetShutterId(ref str)) OnShutterGetId(this, str);
                                 break;
 
+
+                            case ThreadCommands.dtsGetShutterPwm1:
+
+                                if (protocol.GetShutterPos1PwmData(ref param32)) OnGetShutterPwm1(this, param32);
+
+                                break;
+
+                            case ThreadCommands.dtsGetShutterPwm2:
+
+                                if (protocol.GetShutterPos2PwmData(ref param32)) OnGetShutterPwm2(this, param32);
+
+                                break;
 
                             case ThreadCommands.dtsGetShutterTimeout:
 
