@@ -445,7 +445,7 @@ namespace prospector_collimator_test
         public bool GetShutterId(ref string id)
         {
 
-            byte[] tx = new byte[1] { 9 };
+            byte[] tx = new byte[1] { (byte)TSHUTTER_SUBCOMMANDS.SC_GET_ID };
             byte[] rx = new byte[128];
 
             int err = this.execute_command((byte)TProtocolComandsProspector3.cmdSyvatoJLShutterGetCommand, 0, tx, ref rx);
@@ -465,7 +465,7 @@ namespace prospector_collimator_test
 
         public bool GetShutterTemperatures(ref TTemperatures temperatures)
         {
-            byte[] tx = new byte[1] { 16 };
+            byte[] tx = new byte[1] { (byte)TSHUTTER_SUBCOMMANDS.SC_READ_TEMPERATURE };
             byte[] rx = new byte[10];
 
             int err = this.execute_command((byte)TProtocolComandsProspector3.cmdSyvatoJLShutterGetCommand, 0, tx, ref rx);
@@ -481,7 +481,7 @@ namespace prospector_collimator_test
 
         public bool GetShutterStatus(ref TShutterStatuses statuses)
         {
-            byte[] tx = new byte[1] { 10 };
+            byte[] tx = new byte[1] { (byte)TSHUTTER_SUBCOMMANDS.SC_GET_STATUS };
             byte[] rx = new byte[4];
 
             int err = this.execute_command((byte)TProtocolComandsProspector3.cmdSyvatoJLShutterGetCommand, 0, tx, ref rx);
@@ -500,7 +500,7 @@ namespace prospector_collimator_test
 
         public bool GetShutterPos1PwmData(ref uint data)
         {
-            byte[] tx = new byte[1] { 11 };
+            byte[] tx = new byte[1] { (byte)TSHUTTER_SUBCOMMANDS.SC_READ_POS1_PWM_DATA };
             byte[] rx = new byte[4];
 
 
@@ -515,7 +515,7 @@ namespace prospector_collimator_test
 
         public bool GetShutterPos2PwmData(ref uint data)
         {
-            byte[] tx = new byte[1] { 12 };
+            byte[] tx = new byte[1] { (byte)TSHUTTER_SUBCOMMANDS.SC_READ_POS2_PWM_DATA };
             byte[] rx = new byte[4];
 
 
@@ -531,7 +531,7 @@ namespace prospector_collimator_test
 
         public bool GetShutterTimeoutData(ref uint data)
         {
-            byte[] tx = new byte[1] { 13 };
+            byte[] tx = new byte[1] { (byte)TSHUTTER_SUBCOMMANDS.SC_READ_TIMEOUT_DATA };
             byte[] rx = new byte[4];
 
 
@@ -547,7 +547,7 @@ namespace prospector_collimator_test
 
         public bool GetShutterSerialNumber(ref string sn)
         {
-            byte[] tx = new byte[1] { 14 };
+            byte[] tx = new byte[1] { (byte)TSHUTTER_SUBCOMMANDS.SC_READ_SN_DATA };
             byte[] rx = new byte[8];
 
 
@@ -565,7 +565,7 @@ namespace prospector_collimator_test
         {
             byte[] data = new byte[10];
 
-            data[0] = 1;
+            data[0] = (byte)TSHUTTER_SUBCOMMANDS.SC_SET_WORK_MODE;
             data[1] = mode;
 
             int err = this.execute_command((byte)TProtocolComandsProspector3.cmdSyvatoJLShutterSetCommand, 0, data, null);
@@ -580,7 +580,7 @@ namespace prospector_collimator_test
         {
             byte[] data = new byte[10];
 
-            data[0] = 0;
+            data[0] = (byte)TSHUTTER_SUBCOMMANDS.SC_SET_POSITION;
             data[1] = pos;
 
             int err = this.execute_command((byte)TProtocolComandsProspector3.cmdSyvatoJLShutterSetCommand, 0, data, null);
@@ -596,7 +596,7 @@ namespace prospector_collimator_test
         {
             byte[] data = new byte[10];
 
-            data[0] = 2;
+            data[0] = (byte)TSHUTTER_SUBCOMMANDS.SC_POSITION_BY_PWM;
 
             byte[] d = BitConverter.GetBytes(pwm);
 
@@ -614,7 +614,7 @@ namespace prospector_collimator_test
         {
             byte[] data = new byte[10];
 
-            data[0] = 3;
+            data[0] = (byte)TSHUTTER_SUBCOMMANDS.SC_WRITE_POS1_PWM_DATA;
 
             byte[] d = BitConverter.GetBytes(pwm);
 
@@ -633,7 +633,7 @@ namespace prospector_collimator_test
         {
             byte[] data = new byte[10];
 
-            data[0] = 4;
+            data[0] = (byte)TSHUTTER_SUBCOMMANDS.SC_WRITE_POS2_PWM_DATA;
 
             byte[] d = BitConverter.GetBytes(pwm);
 
@@ -652,7 +652,7 @@ namespace prospector_collimator_test
         {
             byte[] d = new byte[10];
 
-            d[0] = 5;
+            d[0] = (byte)TSHUTTER_SUBCOMMANDS.SC_WRITE_TIMEOUT_DATA;
             
             byte[] tmp = BitConverter.GetBytes(data);
 
@@ -671,7 +671,7 @@ namespace prospector_collimator_test
         {
             byte[] data = new byte[10];
 
-            data[0] = 6;
+            data[0] = (byte)TSHUTTER_SUBCOMMANDS.SC_WRITE_SN_DATA;
             
             byte[] s = System.Text.Encoding.ASCII.GetBytes(sn);
 
