@@ -238,9 +238,7 @@ namespace prospector_collimator_test
             {
                 if (device_connected == false)
                 {
-                    bool res = protocol.SearchDevice();
-
-                    if (res == true) 
+                    if (protocol.SearchDevice()) 
                     { 
                         device_connected = protocol.IsConnected;
                         OnDeviceConnectionChange(this, true);
@@ -273,9 +271,7 @@ namespace prospector_collimator_test
 
                             case ThreadCommands.dtsGetDeviceState:
 
-                                bool result = protocol.GetDeviceState(ref device_state);
-
-                                if (result == true) OnGetDeviceState(this, device_state);
+                                if (protocol.GetDeviceState(ref device_state)) OnGetDeviceState(this, device_state);
 
                                 break;
 
@@ -324,8 +320,7 @@ namespace prospector_collimator_test
 
 
                             case ThreadCommands.dtsSetShutterPositioByPwm:
-                                param32 = (uint)cmd.data;
-                                protocol.SetShutterPositionByPwm(param32);
+                                protocol.SetShutterPositionByPwm((uint)cmd.data);
 
                                 break;
 

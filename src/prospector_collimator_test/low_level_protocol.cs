@@ -94,7 +94,7 @@ namespace prospector_collimator_test
                         chip.Close();
                     }
 
-                    if (chip.SetDataCharacteristics((byte)8, (byte)0, (byte)0) != FTDI.FT_STATUS.FT_OK)
+                    if (chip.SetDataCharacteristics(8, 0, 0) != FTDI.FT_STATUS.FT_OK)
                     {
                         chip.Close();
                     }
@@ -106,7 +106,7 @@ namespace prospector_collimator_test
                     }
 
 
-                    if (chip.SetLatency((byte)2) != FTDI.FT_STATUS.FT_OK)
+                    if (chip.SetLatency(2) != FTDI.FT_STATUS.FT_OK)
                     {
                         chip.Close();
                     }
@@ -167,8 +167,6 @@ namespace prospector_collimator_test
             int count = buffer.Length + 4;
 
             byte[] transfer = new byte[1024];
-
-            n = 0;
 
             transfer[n++] = mas[0];
 
@@ -298,8 +296,6 @@ namespace prospector_collimator_test
             if (tx_buffer == null)
                 tx_buffer = new byte[0];
 
-            int status = -1;
-
             chip.Purge(3);
 
             if (!send_data(command, tx_buffer))
@@ -307,10 +303,7 @@ namespace prospector_collimator_test
 
             System.Threading.Thread.Sleep(15);           
 
-            status = recive_data(command, READ_CMD_BLIND_TIME, ref rx_buffer);
-
-            
-            return status;
+            return recive_data(command, READ_CMD_BLIND_TIME, ref rx_buffer);
         }
 
 
@@ -325,8 +318,6 @@ namespace prospector_collimator_test
                 rx_buffer = new byte[0];
 
 
-            int status = -1;
-
             chip.Purge(3);
 
             if (!send_data(command, tx_buffer))
@@ -335,10 +326,7 @@ namespace prospector_collimator_test
             System.Threading.Thread.Sleep(15);
 
 
-            status = recive_data(command, READ_CMD_BLIND_TIME, ref rx_buffer);
-
-
-            return status;
+            return recive_data(command, READ_CMD_BLIND_TIME, ref rx_buffer);
         }
 
 
@@ -349,8 +337,6 @@ namespace prospector_collimator_test
 
             byte[] rx_buffer = new byte[0];
 
-            int status = -1;
-
             chip.Purge(3);
 
             if (!send_data(command, tx_buffer))
@@ -359,9 +345,7 @@ namespace prospector_collimator_test
             System.Threading.Thread.Sleep(15);
 
 
-            status = recive_data(command, READ_CMD_BLIND_TIME, ref rx_buffer);
-
-            return status;
+            return recive_data(command, READ_CMD_BLIND_TIME, ref rx_buffer);
         }
 
         public bool SetCollimator(byte collimator)
@@ -460,7 +444,7 @@ namespace prospector_collimator_test
 
         public void DeviceShutDown()
         {
-            int err = this.execute_command((byte)TProtocolComandsProspector3.cmdSyvatoTurnOFF, 0, null, null);            
+            this.execute_command((byte)TProtocolComandsProspector3.cmdSyvatoTurnOFF, 0, null, null);            
         }
 
         public bool GetShutterTemperatures(ref TTemperatures temperatures)
